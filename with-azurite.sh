@@ -10,5 +10,5 @@ if ! up; then
   for _ in $(seq 100); do up && break; sleep 0.2; done
 fi
 "$@"; rc=$?
-[ -z "$started" ] || kill "$started"
+[ -z "$started" ] || { kill -INT "$started"; wait "$started"; }
 exit $rc
