@@ -114,9 +114,7 @@ namespace AzureTablesEventHandler
                 // Write an event in the table.
                 string id = Guid.NewGuid().ToString("N");
 
-                // VendorSpecificData being null throws here, so that event gets no row and the
-                // error is only logged.
-                UploadRfidEvent(context, this.tableName, id, tagReadEvent.DeviceName, tagReadEvent.Source, tagReadEvent.ToString(), tagReadEvent.VendorSpecificData.ToString());
+                UploadRfidEvent(context, this.tableName, id, tagReadEvent.DeviceName, tagReadEvent.Source, tagReadEvent.ToString(), tagReadEvent.VendorSpecificData?.ToString());
 
                 myLogger.Info("AzureTablesEventHandler:ProcessTagReadEvent: Completed");
             }

@@ -46,12 +46,15 @@ public class HandlerTests
     public void TagReadGivesOneRowFromItsFields()
     {
         var read = Read("E2003412", new VendorFields { ["rssi"] = "-52" });
-        Assert.Same(read, Handler(new() { [names[1]] = table }).ProcessTagReadEvent(read));
+        var handler = Handler(new() { [names[1]] = table });
+        Assert.Same(read, handler.ProcessTagReadEvent(read));
         var row = Assert.Single(Rows());
         Assert.Equal("Reader1", row.PartitionKey);
         Assert.Equal(row.GetString("Id"), row.RowKey);
         Assert.Equal(new[] { "E2003412", "Gen2", "Antenna1", "2026-12-01T08:00:00Z", "0A0B", read.ToString(), "rssi=-52" },
             new[] { "TagId", "TagType", "TagSource", "TagTime", "TagData", "RfidAsStrig", "ExternalData" }.Select(row.GetString));
+        handler.ProcessTagReadEvent(Read("E3", null));
+        Assert.Null(Rows().Single(other => other.RowKey != row.RowKey).GetString("ExternalData"));
     }
 
     [Fact]
@@ -65,11 +68,6 @@ public class HandlerTests
     [Fact]
     public void FailuresAreLoggedAndTheEventPassesOn()
     {
-        var noVendor = Read("E2", null);
-        Assert.Same(noVendor, Handler(new() { [names[1]] = table }).ProcessTagReadEvent(noVendor));
-        Assert.Empty(Rows());
-        Assert.Contains("NullReferenceException", log.ToString());
-
         var read = Read("E3", new VendorFields());
         Assert.Same(read, Handler(new() { [names[0]] = Storage }).ProcessTagReadEvent(read));
         Assert.Contains("invalid characters", log.ToString());
